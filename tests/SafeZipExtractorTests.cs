@@ -82,16 +82,17 @@ namespace FenveZo
         public void Extract_LinkedFolderOrFile_Refused()
         {
             string targetPath = Path.Combine(workPath, "target");
+            string targetFilePath = Path.Combine(targetPath, "file.txt");
             Directory.CreateDirectory(targetPath);
             Directory.CreateDirectory(destinationPath);
             Directory.CreateSymbolicLink(Path.Combine(destinationPath, "linked"), targetPath);
-            File.CreateSymbolicLink(Path.Combine(destinationPath, "linked.txt"), Path.Combine(targetPath, "file.txt"));
-            File.WriteAllText(Path.Combine(targetPath, "file.txt"), "old");
+            File.CreateSymbolicLink(Path.Combine(destinationPath, "linked.txt"), targetFilePath);
+            File.WriteAllText(targetFilePath, "old");
 
             Assert.Throws<InvalidDataException>(() => SafeZipExtractor.Extract(CreateArchive("linked/x.txt"), destinationPath, false));
             Assert.Throws<InvalidDataException>(() => SafeZipExtractor.Extract(CreateArchive("linked.txt"), destinationPath, true));
-            Assert.Equal(new[] { Path.Combine(targetPath, "file.txt") }, Directory.GetFileSystemEntries(targetPath));
-            Assert.Equal("old", File.ReadAllText(Path.Combine(targetPath, "file.txt")));
+            Assert.Equal(new[] { targetFilePath }, Directory.GetFileSystemEntries(targetPath));
+            Assert.Equal("old", File.ReadAllText(targetFilePath));
         }
 
         [Fact]
