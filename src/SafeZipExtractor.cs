@@ -8,10 +8,11 @@ namespace FenveZo
     {
         public static void Extract(string archivePath, string destinationPath, bool overwrite)
         {
-            // Trimming trailing separators lets the root be compared and sliced consistently
-            // whether or not the caller passed a trailing slash.
-            string destinationRoot = Path.GetFullPath(destinationPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string destinationRootWithSeparator = destinationRoot + Path.DirectorySeparatorChar;
+            // Trimming the trailing separator lets the root be compared and sliced consistently
+            // whether or not the caller passed a trailing slash; a drive or filesystem root such
+            // as "C:\" or "/" keeps it, since without it the root is drive-relative or empty.
+            string destinationRoot = Path.TrimEndingDirectorySeparator(Path.GetFullPath(destinationPath));
+            string destinationRootWithSeparator = Path.EndsInDirectorySeparator(destinationRoot) ? destinationRoot : destinationRoot + Path.DirectorySeparatorChar;
 
             Directory.CreateDirectory(destinationRoot);
             // The root is created first so its attributes can be read; a linked root would
@@ -33,7 +34,9 @@ namespace FenveZo
                     string outputPath = Path.GetFullPath(Path.Combine(destinationRoot, nativeEntryName));
                     // Comparing against the root plus a trailing separator keeps a sibling such as
                     // "C:\game2" from passing as inside "C:\game"; paths that normalize to the
-                    // root itself also fail, since they lack the separator.
+                    // root itself also fail, since they lack the separator, except at a drive or
+                    // filesystem root, where a folder entry writes nothing and a file entry has no
+                    // folder and is refused below.
                     if (!outputPath.StartsWith(destinationRootWithSeparator, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("Entrada ZIP fora da pasta permitida: " + entry.FullName);
 

@@ -51,6 +51,12 @@ namespace FenveZo
             Assert.True(Directory.Exists(Path.Combine(destinationPath, "pack", "empty")));
             Assert.Equal("pack/sub/a.txt", File.ReadAllText(Path.Combine(destinationPath, "pack", "sub", "a.txt")));
             Assert.Equal("pack\\win\\b.txt", File.ReadAllText(Path.Combine(destinationPath, "pack", "win", "b.txt")));
+
+            // A drive or filesystem root as the destination keeps its own separator.
+            string rootPath = Path.GetPathRoot(workPath);
+            string rootEntryName = Path.GetRelativePath(rootPath, Path.Combine(workPath, "root.txt"));
+            SafeZipExtractor.Extract(CreateArchive(rootEntryName), rootPath, false);
+            Assert.Equal(rootEntryName, File.ReadAllText(Path.Combine(workPath, "root.txt")));
         }
 
         [Fact]
